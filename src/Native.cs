@@ -1,0 +1,41 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Web.Script.Serialization;
+
+namespace PelroVel.Wpf {
+internal static class Native {
+    internal static bool Preview;
+    internal static Action<string, string, string> TestCommand;
+    [DllImport("PelroVelNative.dll", CallingConvention=CallingConvention.StdCall)]
+    internal static extern int PelroVelRun();
+    [DllImport("PelroVelNative.dll", CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall)]
+    internal static extern int PelroVelSnapshot(StringBuilder text, int capacity);
+    [DllImport("PelroVelNative.dll", CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall)]
+    internal static extern int PelroVelCommand(string verb, string id, string value);
+    [DllImport("PelroVelNative.dll", CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall)]
+    internal static extern int PelroVelFeedback(string body, StringBuilder result, int capacity);
+
+    /// <summary>
+    /// In preview mode nothing reaches the engine: the call goes to the test hook, if any, and
+    /// always reports success.
+    /// </summary>
+    internal static bool Send(string verb, string id="", string value="") {
+        if (Preview) { if (TestCommand != null) TestCommand(verb, id, value); return true; }
+        // Null id or value becomes empty text; only an engine return of exactly 1 counts as
+        // success.
+        return PelroVelCommand(verb, id ?? "", value ?? "") == 1;
+    }
+    internal static Envelope Read() {
+        var text = new StringBuilder(64*1024);
+        int needed = PelroVelSnapshot(text, text.Capacity);
+        // Grow and retry only when the engine reports a larger size, capped at about 2,000,001
+        // characters; a 3,000,000 report skips the retry and is rejected below.
+        if (needed > text.Capacity && needed <= 2000001) { text = new StringBuilder(needed); needed = PelroVelSnapshot(text, text.Capacity); }
+        // A zero, negative or still-too-large count yields null rather than a partial snapshot.
+        if (needed <= 0 || needed > text.Capacity) return null;
+        var parser = new JavaScriptSerializer { MaxJsonLength = 2000000 };
+        return parser.Deserialize<Envelope>(text.ToString());
+    }
+}
+}
