@@ -26,6 +26,17 @@ internal static class Native {
         // success.
         return PelroVelCommand(verb, id ?? "", value ?? "") == 1;
     }
+    /// <summary>
+    /// Carried like Send: in preview the text goes to the test hook as a feedback command and
+    /// succeeds; otherwise only an engine return of exactly 1 counts. reply is the engine's answer.
+    /// </summary>
+    internal static bool Feedback(string body, out string reply) {
+        if (Preview) { if (TestCommand != null) TestCommand("feedback", "", body); reply = "Preview: nothing was sent."; return true; }
+        var result = new StringBuilder(4096);
+        bool sent = PelroVelFeedback(body ?? "", result, result.Capacity) == 1;
+        reply = result.ToString();
+        return sent;
+    }
     internal static Envelope Read() {
         var text = new StringBuilder(64*1024);
         int needed = PelroVelSnapshot(text, text.Capacity);

@@ -275,4 +275,26 @@ namespace PelroVel.Wpf {
     }
     internal void Stop() { stopping = true; Window.Close(); }
   }
+  internal sealed class FeedbackWindow {
+    internal readonly Window Window = Views.Load("Feedback");
+    private bool stopping;
+
+    internal FeedbackWindow() {
+      Window.Closing += (s, e) => { if (!stopping) { e.Cancel = true; Window.Hide(); } };
+      Views.Find<Button>(Window, "Send").Click += (s, e) => {
+        var body = Views.Find<TextBox>(Window, "Body");
+        string reply;
+        // The engine's reply is shown either way; the text is cleared only after a success.
+        if (Native.Feedback(body.Text, out reply)) body.Clear();
+        Views.Find<TextBlock>(Window, "Reply").Text = reply;
+      };
+    }
+
+    internal void Show(Window owner) {
+      Window.Owner = owner.IsVisible ? owner : null;
+      Window.Show();
+      Window.Activate();
+    }
+    internal void Stop() { stopping = true; Window.Close(); }
+  }
 }
