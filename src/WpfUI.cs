@@ -137,7 +137,9 @@ namespace PelroVel.Wpf {
       // same value on later polls does nothing.
       if (state.show != shown) { shown = state.show; Show(); }
       if (state.feedback != feedbackShown) { feedbackShown = state.feedback; feedback.Show(Window); }
-      if (state.messageSerial != messageShown) { messageShown = state.messageSerial; MessageBox.Show(state.message ?? "Action failed.", "PelroVel Clipboard"); }
+      // The message box opens after this update ends: its modal loop keeps polling, and an update
+      // resumed after it would apply a stale envelope.
+      if (state.messageSerial != messageShown) { messageShown = state.messageSerial; Window.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(state.message ?? "Action failed.", "PelroVel Clipboard"))); }
       transfers.Update(state.transfers ?? new Transfer[0], state.conflict);
       UpdatePairing(value.pairing);
     }
