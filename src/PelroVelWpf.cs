@@ -2,14 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Markup;
-using System.Windows.Media;
-using System.Windows.Shapes;
 using System.Windows.Threading;
-using System.Web.Script.Serialization;
 
 namespace PelroVel.Wpf {
 static class Program {
