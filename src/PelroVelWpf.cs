@@ -54,7 +54,7 @@ static class Program {
         app.SessionEnding += delegate { Native.Send("quit"); };
         // Reports the error type and message to the engine, marks it handled so the app keeps
         // running, then tells the user.
-        app.DispatcherUnhandledException += delegate(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e) {
+        app.DispatcherUnhandledException += delegate(object sender, DispatcherUnhandledExceptionEventArgs e) {
             Native.Send("uiError", "", e.Exception.GetType().Name + ": " + e.Exception.Message);
             e.Handled=true; MessageBox.Show("The interface could not complete this action. Please try again.", "PelroVel Clipboard");
         };

@@ -178,7 +178,7 @@ namespace PelroVel.Wpf {
   internal sealed class TransferWindow {
     internal readonly Window Window = Views.Load("Transfers");
     internal readonly ObservableCollection<TransferRow> Rows = new ObservableCollection<TransferRow>();
-    private readonly System.Func<System.TimeSpan> now;
+    private readonly Func<TimeSpan> now;
     private readonly HashSet<string> seen = new HashSet<string>();
     private readonly HashSet<string> cancelled = new HashSet<string>();
     private Conflict conflict;
@@ -190,7 +190,7 @@ namespace PelroVel.Wpf {
     /// The clock can be passed in to drive the hide delay; by default it measures time since
     /// construction.
     /// </summary>
-    internal TransferWindow(System.Func<System.TimeSpan> clock = null) {
+    internal TransferWindow(Func<TimeSpan> clock = null) {
       var elapsed = Stopwatch.StartNew();
       now = clock ?? (() => elapsed.Elapsed);
       Views.Find<ItemsControl>(Window, "TransfersList").ItemsSource = Rows;
