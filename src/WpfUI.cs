@@ -31,9 +31,7 @@ namespace PelroVel.Wpf {
       Views.Find<ItemsControl>(Window, "DevicesList").ItemsSource = Devices;
       Views.Find<ItemsControl>(Window, "PairedList").ItemsSource = paired;
       foreach (var section in new[] { "Devices", "Settings", "About" }) {
-        // Copy the loop variable so each handler keeps its own section.
-        var selected = section;
-        Views.Find<Button>(Window, "Nav" + section).Click += (s, e) => Select(selected);
+        Views.Find<Button>(Window, "Nav" + section).Click += (s, e) => Select(section);
       }
       // In preview mode the app shuts down directly; otherwise quitting is sent as a request.
       Views.Find<Button>(Window, "Quit").Click += (s, e) => { if (Native.Preview) Application.Current.Shutdown(); else Native.Send("quit"); };
