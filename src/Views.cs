@@ -23,8 +23,8 @@ internal static class Views {
             window.SourceInitialized += delegate {
                 int enabled=1;
                 // Attribute 20 is set once the native handle exists, which is why this waits for
-                // SourceInitialized; the 4 is the byte size of the int.
-                DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, 20, ref enabled, 4);
+                // SourceInitialized.
+                DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, 20, ref enabled, sizeof(int));
             };
             using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("PelroVel.Wpf.App.ico"))
             {
